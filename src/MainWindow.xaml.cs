@@ -346,7 +346,7 @@ namespace WpfDash
         /// Order matters only for the pressed[] index. Each delegate is invoked on the UI thread
         /// through Dispatcher.Invoke.
         /// </summary>
-        private (Func<KeyBinding?> Get, Action Act, bool Background)[] BuildHotActions() => new[]
+        private (Func<KeyBinding?> Get, Action Act, bool Background)[] BuildHotActions() => new (Func<KeyBinding?> Get, Action Act, bool Background)[]
         {
             ((Func<KeyBinding?>)(() => _keyConfig.ToggleClickthrough), () =>
             {
@@ -1207,7 +1207,7 @@ namespace WpfDash
                             {
                                 new SurfaceMenuItem { Label = "Sync now - available soon" },
                                 new SurfaceMenuItem { Label = "Auto-download community tracks", Checkable = true, Checked = s.CommunityTracksDownload,
-                                    Click = it => { it.Checked = !it.Checked; s.CommunityTracksDownload = it.Checked; s.Save(); } },
+                                    Click = async it => { it.Checked = !it.Checked; s.CommunityTracksDownload = it.Checked; s.Save(); if (it.Checked) try { await SyncCommunityTracksAsync(true); } catch (Exception ex) { Flash("community track sync failed: " + ex.Message); } } },
                                 new SurfaceMenuItem { Label = "Share my learned tracks (Track Pioneer, opt-in)", Checkable = true, Checked = s.PioneerOptIn,
                                     Click = it => { it.Checked = !it.Checked; s.PioneerOptIn = it.Checked; s.Save(); Flash(s.PioneerOptIn
                                         ? (s.PioneerNotStaff ? "Track Pioneer sharing ON - new tracks you learn are shared & credited" : "sharing ON - also confirm \"I am not iRacing staff\" in Settings to claim credit")

@@ -31,6 +31,7 @@ namespace WpfDash
                 ? "GPU: " + _surface.AdapterName
                 : "GPU: " + _surface.AdapterName + " — adapter match FAILED (flicker possible on hybrid graphics)");
             _renderer = new DashRenderer(_surface.RenderTarget, _surface.TextFactory);
+            _renderer.TrackMap.TrackLearned += OnTrackLearned;
             SurfaceImage.Source = _surface.ImageSource;
 
             _source = new AutoTelemetrySource();
@@ -53,6 +54,7 @@ namespace WpfDash
             SetClickthrough(true);
             // VR head-pose reader (drives the look-down fade)
             VrPose.Start();
+            if (_videoRecorder.Settings.CommunityTracksDownload) Dispatcher.InvokeAsync(async () => { try { await SyncCommunityTracksAsync(false); } catch { } });
             // Presets load after the renderer exists, because the session restore writes into
             // _renderer.CurrentLayout.
             InitLayoutPresets();

@@ -1,0 +1,7 @@
+using System.Windows;
+namespace WpfDash
+{
+    public partial class App : Application
+    {
+    }
+}

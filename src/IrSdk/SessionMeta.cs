@@ -1,0 +1,24 @@
+using System.Collections.Generic;
+namespace IrSdk
+{
+    public class DriverInfo
+    {
+        public int CarIdx { get; set; }
+        public string UserName { get; set; } = "";
+        public string CarNumber { get; set; } = "";
+        public string CarName { get; set; } = "";
+        public string CarClass { get; set; } = "";
+    }
+
+    /// <summary>The session text of the sim (track, session, drivers, car setup).</summary>
+    public class SessionMeta
+    {
+        public bool Demo { get; set; }
+        public string TrackName { get; set; } = "";
+        public string? TrackConfig { get; set; }
+        public string? SessionType { get; set; }
+        public List<DriverInfo> Drivers { get; set; } = new();
+        /// <summary>The car setup flattened to "Section/Key" → value; empty when the sim gives none.</summary>
+        public Dictionary<string, string> Setup { get; set; } = new();
+    }
+}
