@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Threading;
 namespace WpfDash
 {
@@ -103,13 +102,6 @@ namespace WpfDash
         }
 
         private void OnSearchChanged(object sender, TextChangedEventArgs e) => Search();
-
-        private void OnPreviewKeyDown(object sender, KeyEventArgs e)
-        {
-            if (e.Key != Key.Escape) return;
-            e.Handled = true;
-            _close();
-        }
 
         private void OnClose(object sender, RoutedEventArgs e) => _close();
     }
