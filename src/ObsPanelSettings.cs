@@ -1,12 +1,23 @@
-using System;
+using System.IO;
+using System.Text.Json;
 namespace WpfDash
 {
+    /// <summary>Where the OBS panel finds obs-websocket, kept in Documents/RaceVisor/obs.json.</summary>
     public class ObsPanelSettings
     {
+        private static string FilePath => AppPaths.File("obs.json");
+
         public string Host { get; set; } = "localhost";
         public int Port { get; set; } = 4455;
         public string Password { get; set; } = "";
-        public static ObsPanelSettings Load() => throw new NotImplementedException();
-        public void Save() => throw new NotImplementedException();
+
+        /// <summary>The settings on disk; the defaults when the file is missing or broken.</summary>
+        public static ObsPanelSettings Load()
+        {
+            try { return JsonSerializer.Deserialize<ObsPanelSettings>(File.ReadAllText(FilePath)) ?? new ObsPanelSettings(); }
+            catch { return new ObsPanelSettings(); }
+        }
+
+        public void Save() => File.WriteAllText(FilePath, JsonSerializer.Serialize(this));
     }
 }

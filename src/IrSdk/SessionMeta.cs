@@ -17,6 +17,8 @@ namespace IrSdk
         public string TrackName { get; set; } = "";
         public string? TrackConfig { get; set; }
         public string? SessionType { get; set; }
+        /// <summary>The player's car (the session text's DriverInfo/DriverCarIdx); -1 when unknown.</summary>
+        public int PlayerCarIdx { get; set; } = -1;
         public List<DriverInfo> Drivers { get; set; } = new();
         /// <summary>The car setup flattened to "Section/Key" → value; empty when the sim gives none.</summary>
         public Dictionary<string, string> Setup { get; set; } = new();
