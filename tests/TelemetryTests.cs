@@ -13,7 +13,7 @@ namespace RaceVisor.Tests
     {
         private const string Yaml = "---\nWeekendInfo:\n TrackDisplayName: Test Ring\n TrackConfigName: Grand Prix\n"
             + "SessionInfo:\n Sessions:\n - SessionNum: 0\n   SessionType: Practice\n - SessionNum: 1\n   SessionType: Race\n"
-            + "DriverInfo:\n Drivers:\n - CarIdx: 0\n   UserName: @Zoë #1\n   CarNumber: \"7\"\n   CarScreenName: Roadster\n   CarClassShortName: RS\n"
+            + "DriverInfo:\n DriverCarIdx: 0\n Drivers:\n - CarIdx: 0\n   UserName: @Zoë #1\n   CarNumber: \"7\"\n   CarScreenName: Roadster\n   CarClassShortName: RS\n"
             + " - CarIdx: 1\n   UserName: Bo\n   CarNumber: \"12\"\n   CarScreenName: Roadster\n   CarClassShortName: RS\n"
             + " - CarIdx: 2\n   UserName: Cy\n   CarNumber: 3\n   CarScreenName: Roadster\n   CarClassShortName: RS\n"
             + " - CarIdx: 3\n   UserName: Pace Car\n   CarIsPaceCar: 1\n"
@@ -80,7 +80,7 @@ namespace RaceVisor.Tests
             Assert.Equal((1, 6, 0.75f, 91.5f, 91.25f, true, 69f), (c1.Position, c1.Lap, c1.LapDistPct, c1.LastLapTime, c1.BestLapTime, c1.OnPitRoad, c1.EstTime));
 
             var meta = reader.Meta;
-            Assert.Equal(("Test Ring", "Grand Prix", "Race"), (meta.TrackName, meta.TrackConfig, meta.SessionType));
+            Assert.Equal(("Test Ring", "Grand Prix", "Race", 0), (meta.TrackName, meta.TrackConfig, meta.SessionType, meta.PlayerCarIdx));
             Assert.Equal(new[] { "0 @Zoë #1 7 Roadster RS", "1 Bo 12 Roadster RS", "2 Cy 3 Roadster RS" },
                 meta.Drivers.Select(d => $"{d.CarIdx} {d.UserName} {d.CarNumber} {d.CarName} {d.CarClass}"));
             Assert.Equal(new Dictionary<string, string> { ["Tires/LeftFront/ColdPressure"] = "152 kPa", ["Chassis/BrakeBias"] = "54.0%" }, meta.Setup);

@@ -38,6 +38,7 @@ namespace IrSdk
             TrackName = "Demo Speedway",
             TrackConfig = "Oval",
             SessionType = "Race",
+            PlayerCarIdx = Player,
             Drivers = Names.Select((n, i) => new DriverInfo
             {
                 CarIdx = i, UserName = n, CarNumber = ((i * 17 + 3) % 100).ToString(), CarName = "Demo Stock Car", CarClass = "DSC",

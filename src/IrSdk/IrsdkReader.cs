@@ -182,6 +182,7 @@ namespace IrSdk
             meta.TrackConfig = Text(week, "TrackConfigName");
             meta.SessionType = Items(Child(root, "SessionInfo"), "Sessions")
                 .FirstOrDefault(s => Text(s, "SessionNum") == sessionNum.ToString()) is { } session ? Text(session, "SessionType") : null;
+            meta.PlayerCarIdx = int.TryParse(Text(Child(root, "DriverInfo"), "DriverCarIdx"), out int me) ? me : -1;
             foreach (var d in Items(Child(root, "DriverInfo"), "Drivers"))
             {
                 if (Text(d, "CarIsPaceCar") == "1" || !int.TryParse(Text(d, "CarIdx"), out int idx)) continue;
