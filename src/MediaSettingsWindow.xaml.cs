@@ -5,7 +5,7 @@ namespace WpfDash
 {
     /// <summary>
     /// Edits a copy of the settings; Save writes every value into the live instance and to disk,
-    /// Cancel leaves both untouched (a YouTube connection made meanwhile included).
+    /// Cancel leaves both untouched but for a YouTube connection made meanwhile.
     /// </summary>
     public partial class MediaSettingsWindow : Window
     {
@@ -33,7 +33,11 @@ namespace WpfDash
             {
                 // The copy carries the client id and secret typed here, and receives the token.
                 await YouTubeUploader.ConnectAsync(_edit);
-                YtState.Text = _edit.YtRefreshToken.Length > 0 ? "connected - Save to keep it" : "connect failed: no token received";
+                // The connection is kept even when the other edits are cancelled: the live settings take
+                // it, and their save replaces the copy that the sign-in wrote to disk.
+                (_settings.YtClientId, _settings.YtClientSecret, _settings.YtRefreshToken) = (_edit.YtClientId, _edit.YtClientSecret, _edit.YtRefreshToken);
+                _settings.Save();
+                YtState.Text = TokenState();
             }
             catch (Exception ex)
             {
