@@ -33,8 +33,8 @@ namespace WpfDash
             {
                 // The copy carries the client id and secret typed here, and receives the token.
                 await YouTubeUploader.ConnectAsync(_edit);
-                // The connection is kept even when the other edits are cancelled: the live settings take
-                // it, and their save replaces the copy that the sign-in wrote to disk.
+                // The connection is kept even when the other edits are cancelled: the live settings take it
+                // and are saved.
                 (_settings.YtClientId, _settings.YtClientSecret, _settings.YtRefreshToken) = (_edit.YtClientId, _edit.YtClientSecret, _edit.YtRefreshToken);
                 _settings.Save();
                 YtState.Text = TokenState();

@@ -68,7 +68,8 @@ namespace WpfDash
 
         /// <summary>
         /// The installed-app sign-in: opens the browser at Google's consent page with a loopback
-        /// redirect and PKCE, takes the code it sends back and stores the refresh token in settings.
+        /// redirect and PKCE, takes the code it sends back and puts the refresh token in settings
+        /// (the caller saves them).
         /// </summary>
         public static async Task ConnectAsync(MediaSettings settings)
         {
@@ -105,7 +106,6 @@ namespace WpfDash
                 ("code_verifier", verifier), ("redirect_uri", redirect));
             settings.YtRefreshToken = tokens.TryGetProperty("refresh_token", out var rt) ? rt.GetString() ?? ""
                 : throw new InvalidOperationException("YouTube gave no refresh token");
-            settings.Save();
         }
 
         /// <summary>A grant at the token endpoint with the client's id and secret; throws with the server's error when refused.</summary>
