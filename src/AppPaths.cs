@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Text.Json;
 namespace WpfDash
 {
     /// <summary>
@@ -23,5 +26,20 @@ namespace WpfDash
 
         /// <summary>A folder under the root, created when missing.</summary>
         public static string Dir(string sub) => Directory.CreateDirectory(Path.Combine(Root, sub)).FullName;
+
+        /// <summary>The JSON file as a T; null when it is missing or can't be read.</summary>
+        public static T? ReadJson<T>(string path) where T : class
+        {
+            try { return JsonSerializer.Deserialize<T>(System.IO.File.ReadAllText(path)); }
+            catch { return null; }
+        }
+
+        /// <summary>The names of the folder's *.json files, without the extension, sorted.</summary>
+        public static List<string> JsonNames(string dir) =>
+            Directory.GetFiles(dir, "*.json")
+                .Select(Path.GetFileNameWithoutExtension)
+                .OfType<string>()
+                .OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
+                .ToList();
     }
 }

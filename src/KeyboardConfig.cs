@@ -76,11 +76,7 @@ namespace WpfDash
         public KeyBinding? ToggleHelp { get; set; } = new(0x70);                 // F1
 
         /// <summary>The bindings on disk; the defaults when the file is missing or broken.</summary>
-        public static KeyboardConfig Load()
-        {
-            try { return JsonSerializer.Deserialize<KeyboardConfig>(File.ReadAllText(FilePath)) ?? new KeyboardConfig(); }
-            catch { return new KeyboardConfig(); }
-        }
+        public static KeyboardConfig Load() => AppPaths.ReadJson<KeyboardConfig>(FilePath) ?? new KeyboardConfig();
 
         public void Save() => File.WriteAllText(FilePath, JsonSerializer.Serialize(this, Json));
     }

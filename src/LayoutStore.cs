@@ -17,19 +17,10 @@ namespace WpfDash
         private static string SessionPath => AppPaths.File("session.json");
         private static string StatePath => AppPaths.File("state.json");
 
-        public static List<string> SavedNames() =>
-            Directory.GetFiles(LayoutsDir, "*.json")
-                .Select(Path.GetFileNameWithoutExtension)
-                .OfType<string>()
-                .OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
-                .ToList();
+        public static List<string> SavedNames() => AppPaths.JsonNames(LayoutsDir);
 
         /// <summary>The preset of that name, or null when it is missing or unreadable.</summary>
-        public static WidgetLayout? Load(string name)
-        {
-            try { return JsonSerializer.Deserialize<WidgetLayout>(File.ReadAllText(PresetPath(name))); }
-            catch { return null; }
-        }
+        public static WidgetLayout? Load(string name) => AppPaths.ReadJson<WidgetLayout>(PresetPath(name));
 
         public static void Save(string name, WidgetLayout layout) =>
             File.WriteAllText(PresetPath(name), JsonSerializer.Serialize(layout, Json));
@@ -53,11 +44,7 @@ namespace WpfDash
         public static void SaveSession(string json) => File.WriteAllText(SessionPath, json);
 
         /// <summary>The last working layout, or null when none was saved or it can't be read.</summary>
-        public static WidgetLayout? LoadSession()
-        {
-            try { return File.Exists(SessionPath) ? JsonSerializer.Deserialize<WidgetLayout>(File.ReadAllText(SessionPath)) : null; }
-            catch { return null; }
-        }
+        public static WidgetLayout? LoadSession() => AppPaths.ReadJson<WidgetLayout>(SessionPath);
 
         /// <summary>Trimmed, without the characters a file name can't hold.</summary>
         public static string NormalizeSaveName(string text)
@@ -72,11 +59,7 @@ namespace WpfDash
             return name.Length > 0 ? name : "Layout 01";
         }
 
-        private static Dictionary<string, string> ReadState()
-        {
-            try { return JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(StatePath)) ?? new(); }
-            catch { return new(); }
-        }
+        private static Dictionary<string, string> ReadState() => AppPaths.ReadJson<Dictionary<string, string>>(StatePath) ?? new();
 
         private static void WriteState(string key, string value)
         {

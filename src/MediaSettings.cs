@@ -57,11 +57,7 @@ namespace WpfDash
         public string YtUploadUrl { get; set; } = "https://www.googleapis.com/upload/youtube/v3/videos";
 
         /// <summary>The settings on disk; the defaults when the file is missing or broken.</summary>
-        public static MediaSettings Load()
-        {
-            try { return JsonSerializer.Deserialize<MediaSettings>(File.ReadAllText(FilePath)) ?? new MediaSettings(); }
-            catch { return new MediaSettings(); }
-        }
+        public static MediaSettings Load() => AppPaths.ReadJson<MediaSettings>(FilePath) ?? new MediaSettings();
 
         public void Save() => File.WriteAllText(FilePath, JsonSerializer.Serialize(this, Json));
 

@@ -12,11 +12,7 @@ namespace WpfDash
         public string Password { get; set; } = "";
 
         /// <summary>The settings on disk; the defaults when the file is missing or broken.</summary>
-        public static ObsPanelSettings Load()
-        {
-            try { return JsonSerializer.Deserialize<ObsPanelSettings>(File.ReadAllText(FilePath)) ?? new ObsPanelSettings(); }
-            catch { return new ObsPanelSettings(); }
-        }
+        public static ObsPanelSettings Load() => AppPaths.ReadJson<ObsPanelSettings>(FilePath) ?? new ObsPanelSettings();
 
         public void Save() => File.WriteAllText(FilePath, JsonSerializer.Serialize(this));
     }

@@ -146,12 +146,7 @@ namespace WpfDash
         private static string MapPath(string key) => Path.Combine(AppPaths.Dir("tracks"), LayoutStore.NormalizeSaveName(key) + ".json");
 
         /// <summary>The names of the saved maps, sorted.</summary>
-        public static List<string> SavedMaps() =>
-            Directory.GetFiles(AppPaths.Dir("tracks"), "*.json")
-                .Select(Path.GetFileNameWithoutExtension)
-                .OfType<string>()
-                .OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
-                .ToList();
+        public static List<string> SavedMaps() => AppPaths.JsonNames(AppPaths.Dir("tracks"));
 
         public static void SaveMap(string key, Vector2[] path) =>
             File.WriteAllText(MapPath(key), JsonSerializer.Serialize(new TrackFile
