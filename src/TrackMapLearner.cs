@@ -146,14 +146,16 @@ namespace WpfDash
         private static string MapPath(string key) => Path.Combine(AppPaths.Dir("tracks"), LayoutStore.NormalizeSaveName(key) + ".json");
 
         /// <summary>The names of the saved maps, sorted.</summary>
+        /// <summary>An outline as the flat [x0, y0, x1, y1, …] list that track files and the library hold.</summary>
+        internal static float[] Flat(Vector2[] path) => path.SelectMany(p => new[] { p.X, p.Y }).ToArray();
+
+        internal static Vector2[] FromFlat(float[] points) =>
+            Enumerable.Range(0, points.Length / 2).Select(i => new Vector2(points[2 * i], points[2 * i + 1])).ToArray();
+
         public static List<string> SavedMaps() => AppPaths.JsonNames(AppPaths.Dir("tracks"));
 
         public static void SaveMap(string key, Vector2[] path) =>
-            File.WriteAllText(MapPath(key), JsonSerializer.Serialize(new TrackFile
-            {
-                Key = key,
-                Points = path.SelectMany(p => new[] { p.X, p.Y }).ToArray(),
-            }));
+            File.WriteAllText(MapPath(key), JsonSerializer.Serialize(new TrackFile { Key = key, Points = Flat(path) }));
 
         /// <summary>The saved outline, or null when there is none or it can't be read.</summary>
         public static Vector2[]? LoadMap(string key)
@@ -162,8 +164,7 @@ namespace WpfDash
             {
                 var file = JsonSerializer.Deserialize<TrackFile>(File.ReadAllText(MapPath(key)));
                 if (file == null || file.Points.Length < 6 || file.Points.Length % 2 != 0) return null;
-                return Enumerable.Range(0, file.Points.Length / 2)
-                    .Select(i => new Vector2(file.Points[2 * i], file.Points[2 * i + 1])).ToArray();
+                return FromFlat(file.Points);
             }
             catch { return null; }
         }

@@ -40,8 +40,7 @@ namespace WpfDash
             {
                 var track = await Http.GetFromJsonAsync<SharedTrack>(settings.TrackLibraryUrl.TrimEnd('/') + "/" + Uri.EscapeDataString(key));
                 if (track == null) continue;
-                TrackMapLearner.SaveMap(key, Enumerable.Range(0, track.Points.Length / 2)
-                    .Select(i => new Vector2(track.Points[2 * i], track.Points[2 * i + 1])).ToArray());
+                TrackMapLearner.SaveMap(key, TrackMapLearner.FromFlat(track.Points));
                 added++;
             }
             return $"community tracks: {added} new, {keys.Length} in library";
@@ -62,7 +61,7 @@ namespace WpfDash
                 TrackName = meta?.TrackName ?? "",
                 TrackConfig = meta?.TrackConfig,
                 Credit = credit,
-                Points = path.SelectMany(p => new[] { p.X, p.Y }).ToArray(),
+                Points = TrackMapLearner.Flat(path),
             };
             using var response = await Http.PostAsJsonAsync(settings.TrackLibraryUrl, track);
             response.EnsureSuccessStatusCode();
