@@ -1053,9 +1053,8 @@ namespace WpfDash
             var cur = _presets.Count > 0 ? _presets[Math.Clamp(_presetIndex, 0, _presets.Count - 1)].Name : null;
             RefreshPresets();
             int i = cur == null ? -1 : _presets.FindIndex(p => p.Name == cur);
-            // If the preset disappeared, the old index is clamped into range. An empty list gives
-            // Clamp(x, 0, -1), and .NET throws when min > max.
-            _presetIndex = i >= 0 ? i : Math.Clamp(_presetIndex, 0, _presets.Count - 1);
+            // If the preset disappeared, the old index is clamped into range.
+            _presetIndex = i >= 0 ? i : Math.Clamp(_presetIndex, 0, Math.Max(0, _presets.Count - 1));
         }
 
         private void SelectPreset(int index)
