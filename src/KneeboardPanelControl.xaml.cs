@@ -75,6 +75,8 @@ namespace WpfDash
 
         private void OnClick(object sender, MouseButtonEventArgs e)
         {
+            // The panel takes the press, so the window doesn't start moving the widget under it.
+            e.Handled = true;
             if (_pages.Count == 0) return;
             int step = e.GetPosition(this).X < ActualWidth / 2 ? -1 : 1;
             _page = (_page + step + _pages.Count) % _pages.Count;
