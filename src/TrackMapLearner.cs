@@ -60,7 +60,8 @@ namespace WpfDash
                 _live = key == null ? null : LoadMap(key);
                 Restart();
             }
-            if (key == null || _live != null) return;
+            // A repeated frame (the overlay renders faster than the sim updates) is no new data.
+            if (key == null || _live != null || s.SessionTime == _lastTime) return;
             double dt = s.SessionTime - _lastTime;
             float pct = s.LapDistPct;
             bool wrapped = _lastPct > 0.9f && pct < 0.1f;
@@ -145,13 +146,13 @@ namespace WpfDash
 
         private static string MapPath(string key) => Path.Combine(AppPaths.Dir("tracks"), LayoutStore.NormalizeSaveName(key) + ".json");
 
-        /// <summary>The names of the saved maps, sorted.</summary>
         /// <summary>An outline as the flat [x0, y0, x1, y1, …] list that track files and the library hold.</summary>
         internal static float[] Flat(Vector2[] path) => path.SelectMany(p => new[] { p.X, p.Y }).ToArray();
 
         internal static Vector2[] FromFlat(float[] points) =>
             Enumerable.Range(0, points.Length / 2).Select(i => new Vector2(points[2 * i], points[2 * i + 1])).ToArray();
 
+        /// <summary>The names of the saved maps, sorted.</summary>
         public static List<string> SavedMaps() => AppPaths.JsonNames(AppPaths.Dir("tracks"));
 
         public static void SaveMap(string key, Vector2[] path) =>

@@ -47,12 +47,12 @@ namespace WpfDash
         }
 
         /// <summary>
-        /// Shares a learned track when the player opted in (else null, nothing sent); the credit
-        /// carries the player's name only when they declared they are not staff.
+        /// Shares a learned track when the player opted in and it was not learned from demo data (else null,
+        /// nothing sent); the credit carries the player's name only when they declared they are not staff.
         /// </summary>
         public static async Task<string?> SubmitAsync(MediaSettings settings, string key, Vector2[] path, SessionMeta? meta)
         {
-            if (!settings.PioneerOptIn) return null;
+            if (!settings.PioneerOptIn || meta?.Demo == true) return null;
             string? credit = settings.PioneerNotStaff ? meta?.Drivers.FirstOrDefault(d => d.CarIdx == meta.PlayerCarIdx)?.UserName : null;
             if (string.IsNullOrWhiteSpace(credit)) credit = null;
             var track = new SharedTrack

@@ -82,6 +82,10 @@ namespace RaceVisor.Tests
                 Assert.Equal(0, library.Requests);
 
                 settings.PioneerOptIn = true;
+                meta.Demo = true;   // a track learned from demo data stays local
+                Assert.Null(await TrackPioneers.SubmitAsync(settings, "limerock", path, meta));
+                Assert.Equal(0, library.Requests);
+                meta.Demo = false;
                 Assert.Equal("track shared with the community library (uncredited)", await TrackPioneers.SubmitAsync(settings, "limerock", path, meta));
                 settings.PioneerNotStaff = true;
                 Assert.Equal("track shared with the community library — credited to Ann Pioneer",

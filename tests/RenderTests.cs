@@ -195,22 +195,25 @@ namespace RaceVisor.Tests
             var learner = new TrackMapLearner();
             var learned = new List<(string Key, Vector2[] Path)>();
             learner.TrackLearned += (k, p) => learned.Add((k, p));
-            // A 100 m circle at 20 m/s from mid-lap, for 2.5 laps. The heading is off by up to 0.1 rad and the car
+            // A 100 m circle at 20 m/s from mid-lap, for 3.5 laps. The heading is off by up to 0.1 rad and the car
             // slides sideways, so the integrated lap misses its start by metres: the closure must take that up.
+            // Each frame comes twice (a 120 Hz render of 60 Hz data), and a pause mid-way spoils the first lap.
             const float radius = 100, speed = 20;
             double lapTime = 2 * Math.PI * radius / speed;
             int doneAt = -1;
-            for (int f = 0; f < 60 * lapTime * 2.5; f++)
+            for (int f = 0; f < 60 * lapTime * 3.5; f++)
             {
                 double pct = (0.5 + f / 60.0 / lapTime) % 1;
-                learner.Feed(new TelemetrySnapshot
+                var frame = new TelemetrySnapshot
                 {
-                    SessionTime = 500 + f / 60.0, LapDistPct = (float)pct, Yaw = (float)(2 * Math.PI * pct + 0.1 * pct),
-                    VelocityX = speed, VelocityY = 0.4f,
-                }, key);
+                    SessionTime = 500 + f / 60.0 + (f > 60 * lapTime ? 5 : 0), LapDistPct = (float)pct,
+                    Yaw = (float)(2 * Math.PI * pct + 0.1 * pct), VelocityX = speed, VelocityY = 0.4f,
+                };
+                learner.Feed(frame, key);
+                learner.Feed(frame, key);
                 if (doneAt < 0 && learner.Outline != null) doneAt = f;
             }
-            Assert.InRange(doneAt / 60.0 / lapTime, 1.49, 1.52);   // at the second crossing
+            Assert.InRange(doneAt / 60.0 / lapTime, 2.49, 2.52);   // at the third crossing: the paused lap restarted
             var (k0, path) = Assert.Single(learned);
             Assert.Equal(key, k0);
             Assert.Same(path, learner.Outline);
