@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
+using System.Threading;
 namespace WpfDash
 {
     /// <summary>
@@ -20,6 +21,8 @@ namespace WpfDash
         private static readonly Regex FrameRx = new(@"frame=\s*(\d+)", RegexOptions.Compiled);
 
         private readonly object _lock = new();
+        // Set while no recording runs or is being finished; Stop waits on it for a finish that ffmpeg's own exit began.
+        private readonly ManualResetEventSlim _idle = new(true);
         private readonly Stopwatch _clock = new();
         private Process? _ffmpeg;
         private volatile int _frames;
@@ -27,7 +30,7 @@ namespace WpfDash
         private volatile string? _error;
 
         public MediaSettings Settings { get; } = MediaSettings.Load();
-        public bool IsRecording { get { lock (_lock) return _ffmpeg != null; } }
+        public bool IsRecording => !_idle.IsSet;
         public TimeSpan Elapsed => _clock.Elapsed;
         /// <summary>Frames written so far, from ffmpeg's progress lines.</summary>
         public int FrameCount => _frames;
@@ -53,7 +56,7 @@ namespace WpfDash
                 "-pix_fmt", "yuv420p", "-y", path]);
             var p = Ffmpeg(args);
             p.EnableRaisingEvents = true;
-            p.Exited += (_, _) => Finish(p);
+            p.Exited += (_, _) => OnExited(p);
             p.ErrorDataReceived += (_, e) => OnStderr(e.Data);
             lock (_lock)
             {
@@ -62,6 +65,7 @@ namespace WpfDash
                 _frames = 0;
                 // Set before the start, so an ffmpeg that dies at once is still finished by Exited.
                 _ffmpeg = p;
+                _idle.Reset();
                 try
                 {
                     p.Start();
@@ -71,6 +75,7 @@ namespace WpfDash
                     _ffmpeg = null;
                     _error = "ffmpeg could not be started (is it installed and on PATH?): " + ex.Message;
                     p.Dispose();
+                    _idle.Set();
                     return;
                 }
                 p.BeginErrorReadLine();
@@ -82,11 +87,12 @@ namespace WpfDash
         /// <summary>Asks ffmpeg to finish the file ("q" on its input) and waits; kills it after a timeout.</summary>
         public void Stop()
         {
-            // Under the lock, so ffmpeg's own exit can't finish and dispose the process meanwhile.
-            lock (_lock)
+            // Taken under the lock, so ffmpeg's own exit no longer finishes it; the process is called outside the
+            // lock, since it raises Exited while holding a lock of its own.
+            Process? p;
+            lock (_lock) (p, _ffmpeg) = (_ffmpeg, null);
+            if (p != null)
             {
-                var p = _ffmpeg;
-                if (p == null) return;
                 try
                 {
                     p.StandardInput.Write('q');
@@ -96,6 +102,8 @@ namespace WpfDash
                 if (!p.WaitForExit(StopTimeoutMs)) p.Kill();
                 Finish(p);
             }
+            // A finish that ffmpeg's own exit began ends first, so LastError is set on return.
+            _idle.Wait();
         }
 
         /// <summary>One frame of the primary screen or all screens as dir/yyyyMMdd-HHmmss-fff.png; null when it failed.</summary>
@@ -165,19 +173,26 @@ namespace WpfDash
             else _lastLine = line.Trim();
         }
 
-        /// <summary>Ends the recording of p once; called by Stop and by ffmpeg's own exit.</summary>
-        private void Finish(Process p)
+        /// <summary>ffmpeg's own exit: finishes the recording of p unless Stop took it.</summary>
+        private void OnExited(Process p)
         {
             lock (_lock)
             {
                 if (_ffmpeg != p) return;
-                p.WaitForExit();   // it is gone already: this waits for the last stderr lines
-                _clock.Stop();
-                if (p.ExitCode != 0)
-                    _error = $"ffmpeg exited with code {p.ExitCode}: {_lastLine ?? "no message"}";
                 _ffmpeg = null;
-                p.Dispose();
             }
+            Finish(p);
+        }
+
+        /// <summary>Ends the recording of p; called once, by whoever took it from _ffmpeg.</summary>
+        private void Finish(Process p)
+        {
+            p.WaitForExit();   // it is gone already: this waits for the last stderr lines
+            _clock.Stop();
+            if (p.ExitCode != 0)
+                _error = $"ffmpeg exited with code {p.ExitCode}: {_lastLine ?? "no message"}";
+            p.Dispose();
+            _idle.Set();
         }
     }
 }
