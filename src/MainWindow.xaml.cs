@@ -329,7 +329,7 @@ namespace WpfDash
                         if (match && !pressed[i])
                         {
                             pressed[i] = true;
-                            Dispatcher.Invoke(act);
+                            Dispatcher.Invoke(() => { try { act(); } catch (Exception ex) { Flash("hotkey failed: " + ex.Message); } });
                         }
                         else if (!match)
                         {

@@ -36,7 +36,9 @@ namespace WpfDash
                         }
                     }
                 }
-                catch { }
+                // A failed session-meta load must not leave its version recorded, so the next
+                // poll loads it again.
+                catch { _metaVersion = -1; }
 
                 // re-read Settings every poll so the slider takes effect without restart
                 double hz = Math.Clamp(_videoRecorder.Settings.OverlayHz, 1.0, 120.0);

@@ -82,7 +82,8 @@ namespace WpfDash
                             }
                             break;
                     }
-                    CaptureMouse();
+                    // Only a header or slider drag holds the capture; the release handler frees it.
+                    if (_propsDrag != null) CaptureMouse();
                     e.Handled = true;
                     return;
                 }
